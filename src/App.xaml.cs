@@ -40,8 +40,8 @@ public class App : Application
 	public static Page HomeFor(string? kind) => kind switch
 	{
 		"staff" => new StaffHomePage(),
-		"doctor" => new OrdersPage("My patients' reports", OrdersMode.Mine, doctor: true, medicare: true),
-		_ => new OrdersPage("My reports", OrdersMode.Mine, doctor: false, medicare: true),
+		"doctor" => new OrdersPage("My patients' reports", OrdersMode.Mine, canSearch: true, isRoot: true),
+		_ => new OrdersPage("My reports", OrdersMode.Mine, canSearch: false, isRoot: true),
 	};
 
 	// Logout: end the server session, then back to login.

@@ -13,7 +13,7 @@ namespace BriraRo.Mobile.Pages;
 /// <summary>Pick the lab, by its lab code or the full address of its server.</summary>
 public class ServerPage : ContentPage
 {
-    public const string PlatformUrl = "https://briraro.example/";
+    public static readonly string PlatformUrl = Environment.GetEnvironmentVariable("LAB_PLATFORM_URL") ?? "https://briraro.example/";
 
     private readonly Entry url = Ui.Field("Lab code, e.g. citylab", Keyboard.Url);
     private readonly Label status = Ui.Muted("", 12);
@@ -62,7 +62,7 @@ public class ServerPage : ContentPage
             try
             {
                 using var look = new HttpClient { Timeout = TimeSpan.FromSeconds(10) };
-                var resp = await look.GetAsync("https://briraro.example/api/labs/" + Uri.EscapeDataString(entered.ToLowerInvariant()));
+                var resp = await look.GetAsync(PlatformUrl + "api/labs/" + Uri.EscapeDataString(entered.ToLowerInvariant()));
                 // A 404 means the code is unknown. Any other error status throws in
                 // EnsureSuccessStatusCode and lands in the catch below.
                 if (resp.StatusCode == System.Net.HttpStatusCode.NotFound) { status.Text = "No lab with that code. Check the spelling with your lab."; return; }

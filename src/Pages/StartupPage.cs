@@ -33,7 +33,7 @@ public class StartupPage : ContentPage
         // restore is skipped.
         if (!App.Api.HasServer)
         {
-            App.SetRoot(new ServerPage(initial: true));
+            App.SetRoot(new ServerPage(firstRun: true));
             return;
         }
         var restored = await App.Api.RestoreAsync();
