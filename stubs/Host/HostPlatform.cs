@@ -6,7 +6,6 @@
 using System.Collections.Concurrent;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Maui;
-using Microsoft.Maui.Animations;
 using Microsoft.Maui.Controls;
 using Microsoft.Maui.Controls.Internals;
 using Microsoft.Maui.Dispatching;
@@ -24,7 +23,7 @@ public class HostLoop : SynchronizationContext, IDispatcher, IDispatcherProvider
     private int operations;
     private Thread? thread;
 
-    public TimeSpan IdleTimeout { get; set; } = TimeSpan.FromSeconds(60);
+    private static readonly TimeSpan IdleTimeout = TimeSpan.FromSeconds(60);
 
     public Action<Exception> OnError { get; set; } = _ => { };
 

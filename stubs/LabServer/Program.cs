@@ -39,11 +39,12 @@ public static class LabServerApp
         var data = new LabData(JsonSerializer.Deserialize<Seed>(File.ReadAllText(seedFile), new JsonSerializerOptions(JsonSerializerDefaults.Web))!);
         var sessions = new ConcurrentDictionary<string, Session>();
 
-        Session? SessionOf(HttpContext ctx)
+        string TokenOf(HttpContext ctx)
         {
             var auth = ctx.Request.Headers.Authorization.ToString();
-            return auth.StartsWith("Bearer ") && sessions.TryGetValue(auth[7..], out var s) ? s : null;
+            return auth.StartsWith("Bearer ") ? auth[7..] : "";
         }
+        Session? SessionOf(HttpContext ctx) => sessions.TryGetValue(TokenOf(ctx), out var s) ? s : null;
         IResult Message(int status, string message) => Results.Json(new { message }, statusCode: status);
 
         app.MapGet("/api/labs/{code}", (string code, HttpRequest req) =>
@@ -94,7 +95,7 @@ public static class LabServerApp
 
         mobile.MapPost("/logout", (HttpContext ctx) =>
         {
-            sessions.TryRemove(ctx.Request.Headers.Authorization.ToString()[7..], out _);
+            sessions.TryRemove(TokenOf(ctx), out _);
             return Results.Json(new { message = "Signed out." });
         });
 
@@ -110,7 +111,10 @@ public static class LabServerApp
         });
 
         mobile.MapGet("/orders/{id:int}", (HttpContext ctx, int id) =>
-            data.Find(SessionOf(ctx)!, id) is { } o ? Results.Json(data.Detail(o, SessionOf(ctx)!.Kind == "staff")) : Message(404, "No such order."));
+        {
+            var s = SessionOf(ctx)!;
+            return data.Find(s, id) is { } o ? Results.Json(data.Detail(o, s.Kind == "staff")) : Message(404, "No such order.");
+        });
 
         mobile.MapGet("/orders/{id:int}/report", (HttpContext ctx, int id) =>
         {
@@ -126,18 +130,15 @@ public static class LabServerApp
             Results.Json(data.Seed.Orders.Where(o => data.Due(o) > 0).OrderByDescending(data.OrderedAt).Select(data.ListItem)));
 
         staffOnly.MapGet("/patients", (string? q) =>
-        {
-            var term = q?.Trim() ?? "";
-            return Results.Json(data.Seed.Patients
-                .Where(p => p.Name.Contains(term, StringComparison.OrdinalIgnoreCase) || p.Phone.Contains(term) || p.PatientNo.ToString().Contains(term))
+            Results.Json(data.Seed.Patients
+                .Where(p => LabData.Matches(p, q))
                 .OrderBy(p => p.Name)
                 .Select(p =>
                 {
                     var visits = data.Seed.Orders.Where(o => o.PatientId == p.Id).ToList();
                     return new { p.Id, p.PatientNo, p.Name, AgeSex = data.AgeSex(p), p.Phone, Visits = visits.Count,
                         LastVisit = visits.Count == 0 ? (DateTime?)null : visits.Max(data.OrderedAt) };
-                }));
-        });
+                })));
 
         return app;
     }
@@ -161,7 +162,8 @@ public class LabData(Seed seed)
 
     public decimal Gross(Order o) => o.Tests.Keys.Sum(t => Test(t).Price);
     public decimal Net(Order o) => Gross(o) - o.Discount;
-    public decimal Paid(Order o) => (o.Payments ?? []).Sum(p => p.Refund ? -p.Amount : p.Amount);
+    public static decimal Signed(Payment p) => p.Refund ? -p.Amount : p.Amount;
+    public decimal Paid(Order o) => (o.Payments ?? []).Sum(Signed);
     public decimal Due(Order o) => Net(o) - Paid(o);
 
     public bool ReportReady(Order o) => ApprovedAt(o) != null;
@@ -182,14 +184,14 @@ public class LabData(Seed seed)
 
     public Order? Find(Session s, int id) => Visible(s).FirstOrDefault(o => IdOf(o) == id);
 
-    public bool Matches(Order o, string? q)
+    /// <summary>An empty search matches all; else the name, phone or patient no contains it.</summary>
+    public static bool Matches(Patient p, string? q)
     {
-        if (string.IsNullOrWhiteSpace(q)) return true;
-        var p = PatientOf(o);
-        q = q.Trim();
-        return p.Name.Contains(q, StringComparison.OrdinalIgnoreCase) || p.Phone.Contains(q)
-            || o.OrderNo.ToString().Contains(q) || p.PatientNo.ToString().Contains(q);
+        q = q?.Trim() ?? "";
+        return p.Name.Contains(q, StringComparison.OrdinalIgnoreCase) || p.Phone.Contains(q) || p.PatientNo.ToString().Contains(q);
     }
+
+    public bool Matches(Order o, string? q) => Matches(PatientOf(o), q) || o.OrderNo.ToString().Contains(q?.Trim() ?? "");
 
     public object ListItem(Order o)
     {
@@ -239,7 +241,7 @@ public class LabData(Seed seed)
         {
             OrdersToday = today.Count,
             BilledToday = today.Sum(Net),
-            CollectedToday = payments.Sum(p => p.Refund ? -p.Amount : p.Amount),
+            CollectedToday = payments.Sum(Signed),
             PendingResults = Seed.Orders.Count(IsPending),
             AwaitingApproval = Seed.Orders.Count(o => Status(o) == "Completed"),
             OutstandingDues = Seed.Orders.Select(Due).Where(d => d > 0).Sum(),
