@@ -21,10 +21,12 @@ public class OrdersPage : ContentPage
     private readonly CollectionView list;
     private readonly RefreshView refresh;
     /// <summary>
-    /// Page number the next request asks for; it is reset to 1 on reload and advanced only after a
-    /// batch arrives.
+    /// Page number the next request asks for; it is reset to 1 on reload, put back if the reload
+    /// fails, and advanced only after a batch arrives.
     /// </summary>
     private int page = 1;
+    /// <summary>Search text of the list on screen, taken on reload, so its next pages match it.</summary>
+    private string query = "";
     /// <summary>
     /// loading blocks overlapping requests; end stops appending once the server has sent its last
     /// page.
@@ -116,12 +118,12 @@ public class OrdersPage : ContentPage
     }
 
     /// <summary>
-    /// Dues has no page parameter and is fetched as a single list. The search text is sent only in
-    /// Pending and the default modes, escaped so that "a b" becomes "a%20b".
+    /// Dues has no page parameter and is fetched as a single list. The search text of the last
+    /// reload is sent only in Pending and the default modes, escaped so that "a b" becomes "a%20b".
     /// </summary>
     private string Url()
     {
-        var q = Uri.EscapeDataString(search?.Text ?? "");
+        var q = Uri.EscapeDataString(query);
         return mode switch
         {
             OrdersMode.Dues => "api/mobile/dues",
@@ -136,16 +138,18 @@ public class OrdersPage : ContentPage
     /// <summary>
     /// With reset true it restarts from page 1 and replaces the list; with false it appends the
     /// next page. A call made while another runs is dropped, even a refresh. Items are cleared only
-    /// after the new batch arrives, so a failed request keeps the current list on screen, and a
-    /// failed append leaves page unchanged so the next scroll retries it.
+    /// after the new batch arrives, so a failed request keeps the current list on screen with its
+    /// paging and search text, and a failed append leaves page unchanged so the next scroll
+    /// retries it.
     /// </summary>
     private async Task LoadAsync(bool reset)
     {
         if (loading || (!reset && end)) return;
         loading = true;
+        var (lastPage, lastEnd, lastQuery) = (page, end, query);
         try
         {
-            if (reset) { page = 1; end = false; }
+            if (reset) { page = 1; end = false; query = search?.Text ?? ""; }
             var batch = await App.Api.GetAsync<List<Services.OrderListItem>>(Url());
             if (reset) items.Clear();
             foreach (var o in batch) items.Add(o);
@@ -154,7 +158,7 @@ public class OrdersPage : ContentPage
             end = mode == OrdersMode.Dues || batch.Count < 30;
             page++;
         }
-        catch (Exception ex) { await Ui.Error(this, ex); }
+        catch (Exception ex) { (page, end, query) = (lastPage, lastEnd, lastQuery); await Ui.Error(this, ex); }
         finally { loading = false; }
     }
 }

@@ -2,6 +2,7 @@
  * One test a job of ../shared/jobs.md (1 to 11): the app's own pages driven through the platform
  * stand-in against the lab server stand-in, asserting what the user sees.
  */
+using Microsoft.AspNetCore.Builder;
 using Xunit;
 using static BriraRo.Mobile.Tests.TestApp;
 
@@ -102,7 +103,7 @@ public class JobTests
     }
 
     [Fact]
-    public void Job07_OrderListsSearchPagingAndRefresh()
+    public async Task Job07_OrderListsSearchPagingAndRefresh()
     {
         using var app = SignedIn("Lab staff", "reception", "desk2024");
         var all = app.Do("tap Orders & results");
@@ -127,6 +128,18 @@ public class JobTests
         Assert.Equal(30, Rows(doctor.Do("refresh")).Count);
         Assert.Equal(32, Rows(doctor.Do("more")).Count);
         Assert.All(Rows(doctor.Do("search Ravi")), r => Assert.Contains("Ravi Kumar", r));
+
+        // A refresh that can't reach the server keeps the list and its paging: no page comes twice.
+        await using var server = LabServer.LabServerApp.Create(["--urls", "http://127.0.0.1:0"]);
+        var down = false;
+        server.Use((ctx, next) => { if (!down) return next(ctx); ctx.Abort(); return Task.CompletedTask; });
+        await server.StartAsync();
+        using var again = SignedIn("Lab staff", "reception", "desk2024", server.Urls.First() + "/");
+        again.Do("tap Orders & results", "more");
+        down = true;
+        Assert.Contains("ALERT: Something went wrong", again.Do("refresh"));
+        down = false;
+        Assert.Equal(40, Rows(again.Do("more")).Count);
     }
 
     [Fact]
