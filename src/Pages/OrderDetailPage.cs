@@ -54,7 +54,7 @@ public class OrderDetailPage : ContentPage
             // If the call throws, both the field and the screen keep what they had before, either
             // the earlier order or the spinner.
             order = await App.Api.GetAsync<OrderDetail>($"api/mobile/orders/{id}");
-            Render(order!);
+            Render(order);
         }
         catch (Exception ex) { await Ui.Error(this, ex); }
     }

@@ -81,12 +81,12 @@ public class StaffHomePage : ContentPage
             // action. A null action makes the tile not tappable.
             var cards = new (string, string, Color, Func<Task>)[]
             {
-                ("Orders today", d.OrdersToday.ToString(), Theme.Primary, (Func<Task>)(() => Navigation.PushAsync(new OrdersPage("Today", OrdersMode.Today, false)))),
+                ("Orders today", d.OrdersToday.ToString(), Theme.Primary, () => Navigation.PushAsync(new OrdersPage("Today", OrdersMode.Today, false))),
                 ("Billed today", Ui.Money(d.BilledToday), Theme.Primary, null),
                 ("Collected today", Ui.Money(d.CollectedToday), Theme.Accent, null),
-                ("Pending results", d.PendingResults.ToString(), Theme.Warning, (Func<Task>)(() => Navigation.PushAsync(new OrdersPage("Pending", OrdersMode.Pending, true)))),
-                ("Awaiting approval", d.AwaitingApproval.ToString(), Theme.Blue, (Func<Task>)(() => Navigation.PushAsync(new OrdersPage("Awaiting approval", OrdersMode.Awaiting, false)))),
-                ("Outstanding dues", Ui.Money(d.OutstandingDues), Theme.Danger, (Func<Task>)(() => Navigation.PushAsync(new OrdersPage("Dues", OrdersMode.Dues, false)))),
+                ("Pending results", d.PendingResults.ToString(), Theme.Warning, () => Navigation.PushAsync(new OrdersPage("Pending", OrdersMode.Pending, true))),
+                ("Awaiting approval", d.AwaitingApproval.ToString(), Theme.Blue, () => Navigation.PushAsync(new OrdersPage("Awaiting approval", OrdersMode.Awaiting, false))),
+                ("Outstanding dues", Ui.Money(d.OutstandingDues), Theme.Danger, () => Navigation.PushAsync(new OrdersPage("Dues", OrdersMode.Dues, false))),
             };
 
             for (var i = 0; i < cards.Length; i++)
