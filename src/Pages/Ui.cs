@@ -18,7 +18,7 @@ public static class Ui
     /// </summary>
     public static Border Card(View content, double padding = 14)
     {
-        var card = new Border
+        return new Border
         {
             Content = content, Padding = padding,
             BackgroundColor = Colors.White,
@@ -26,7 +26,6 @@ public static class Ui
             StrokeShape = new RoundRectangle { CornerRadius = 12 },
             Margin = new Thickness(0, 0, 0, 10)
         };
-        return card;
     }
 
     public static Label H1(string text) => new() { Text = text, FontSize = 22, FontAttributes = FontAttributes.Bold, TextColor = Theme.Primary };
